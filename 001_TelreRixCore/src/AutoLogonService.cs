@@ -116,7 +116,7 @@ public sealed class AutoLogonService(
 
             // The first accepted form ends the search, so a later form is never tried and the
             // password is sent only as often as needed.
-            if (check.Outcome == LogonOutcome.Accepted)
+            if (check.Outcome == LogonOutcome.Ok)
             {
                 accepted = candidates[i];
                 break;

@@ -14,8 +14,8 @@ public static class SelfTest
     // distinctive: if a step fails partway, the leftover is obviously ours and says so.
     private const string SelfTestUser = "ALVAVEX-SelfTest-User";
 
-    private const string SelfTestParentKey = "SOFTWARE\\MilaZa";
-    private const string SelfTestKey = "SOFTWARE\\MilaZa\\AutoLogin SelfTest";
+    private const string SelfTestParentKey = "SOFTWARE\\Fabrikam Tools";
+    private const string SelfTestKey = AutoLogonLocations.SelfTestRoot;
 
     public static SelfTestReport Run(Func<bool>? isElevated = null)
     {
@@ -106,7 +106,7 @@ public static class SelfTest
             // Against a real account it would check the real password. A fake checker removes
             // any chance of the self-test changing which password the PC signs in with.
             var service = new AutoLogonService(registry, secrets,
-                checker: new AlwaysOkChecker(), where, Environment.MachineName);
+                logon: new AlwaysOkChecker(), where, Environment.MachineName);
             // As if another tool had left a plain-text password and a countdown behind.
             registry.SetString(where.WinlogonKey, "DefaultPassword", "plain-text-left-by-another-tool");
             // This leftover countdown is checked below to be removed by TurnOn.
@@ -120,14 +120,14 @@ public static class SelfTest
             // Without approval, TurnOn must return NeedsHelloOff and write nothing: no
             // AutoAdminLogon value and no secret.
             Step(Result, "Turn on: waits for a yes before switching off Windows Hello only sign-in",
-                () => service.TurnOn(account, probe, approveHelloOff: false).Outcome
+                () => service.TurnOn(account, probe, switchOffHelloOnly: false).Outcome
                       == TurnOnOutcome.NeedsHelloOff
                       && registry.GetString(where.WinlogonKey, "AutoAdminLogon") == null
                       && !secrets.HasSecret(where.SecretName));
             Step(Result, "Turn on: saves the names and the encrypted password", () =>
             {
-                var result = service.TurnOn(account, probe, approveHelloOff: true);
-                return result.Outcome == TurnOnOutcome.On
+                var result = service.TurnOn(account, probe, switchOffHelloOnly: true);
+                return result.Outcome == TurnOnOutcome.Done
                        && registry.GetString(where.WinlogonKey, "AutoAdminLogon") == "1"
                        && registry.GetString(where.WinlogonKey, "DefaultUserName") == SelfTestUser
                        && registry.GetString(where.WinlogonKey, "DefaultDomainName") == Environment.MachineName
@@ -141,7 +141,7 @@ public static class SelfTest
             Step(Result, "Status reads as on, with an encrypted password", () =>
             {
                 var status = service.ReadStatus();
-                return status is not null && status.IsOn && status.Password == PasswordStorage.Encrypted;
+                return status is not null && status.IsOn && status.Password == PasswordStorage.LsaSecret;
             });
             // TurnOff must offer to put Hello-only sign-in back, because the step above switched
             // it off.

@@ -123,7 +123,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// Turning off is offered even when the status is not fully on, so a half set up state or a
     /// leftover saved password can still be cleared.
     /// </summary>
-    public bool CanTurnOff => CanAct && _status is { } s && (s.IsOn || s.AutoAdminLogon || s.Password != PasswordStorage.NotStored);
+    public bool CanTurnOff => CanAct && _status is { } s && (s.IsOn || s.AutoAdminLogon || s.Password != PasswordStorage.None);
 
     // ---- The current state, for the status card ----
 
@@ -142,7 +142,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             // A plain-text saved password still counts as on, but the detail suggests turning it
             // on again to save it encrypted.
             if (_status.IsOn)
-                return _status.Password == PasswordStorage.StoredPlainText
+                return _status.Password == PasswordStorage.Plaintext
                     ? "Its password is saved in plain text, where any app can read it. Turn it on again here to save it encrypted."
                     : "Windows signs in to this account by itself when the PC starts. The password is saved encrypted.";
             if (_status.IsHalfSetUp)
@@ -236,12 +236,12 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
             switch (result.Outcome)
             {
-                case TurnOnOutcome.Succeeded:
+                case TurnOnOutcome.Done:
                     _pendingAccount = null;
                     DoneText = $"Done. Windows will sign in to {account.Account.DisplayName} by itself the next time this PC starts.";
                     Panel = Panel.Done;
                     break;
-                case TurnOnOutcome.HelloOnlyBlocked:
+                case TurnOnOutcome.NeedsHelloOff:
                     // Kept so a second TurnOnAsync with switchOffHelloOnly can reuse this exact
                     // account; cleared on success or when the question is cancelled.
                     _pendingAccount = account.Account;
@@ -254,7 +254,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
                     if (result.Check.Outcome == LogonOutcome.WrongPassword && account.Account.Kind == AccountKind.Microsoft)
                         ErrorHint = "For a Microsoft account, that's the password you use at account.microsoft.com.";
                     // Focus moves to the password box only when retyping the password might help.
-                    if (result.Outcome is TurnOnOutcome.WrongPassword or TurnOnOutcome.Refused)
+                    if (result.Outcome is TurnOnOutcome.PasswordRejected or TurnOnOutcome.EmptyPassword)
                         FocusPasswordRequested?.Invoke();
                     break;
             }
