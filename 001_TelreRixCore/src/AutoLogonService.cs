@@ -128,7 +128,7 @@ public sealed class AutoLogonService(
 
             // Any answer other than WrongPassword, such as an account that could not be found,
             // lets the next form be tried; the comment above explains why WrongPassword stops it.
-            if (check.Outcome != LogonOutcome.WrongPassword)
+            if (check.Outcome == LogonOutcome.WrongPassword)
                 break;
         }
 
