@@ -15,7 +15,7 @@ public sealed class WindowsAccountEnvironment : IAccountEnvironment
     private const int WtsCurrentSession = -1;
     private const int NetSetupDomainName = 3;
 
-    [DllImport("wtsapi32.dll", EntryPoint = "WTSQuerySessionInformationW", CharSet = CharSet.Unicode, SetLastError = true)]
+    [DllImport("wtsapi32.dll", EntryPoint = "WTSQuerySessionInformationW", CharSet = CharSet.Unicode)]
     private static extern bool WTSQuerySessionInformation(nint server, int sessionId, int infoClass,
         out nint buffer, out int bytesReturned);
 
@@ -43,12 +43,12 @@ public sealed class WindowsAccountEnvironment : IAccountEnvironment
 
     /// <summary>
     /// Asks the session rather than this process's token: run as administrator, the token may
-    /// belong to another account than the one signed in.
+    /// belong to another account than the one signed in. Null when the session can't say.
     /// </summary>
     public (string Sam, string Domain)? SessionUser()
     {
         var sam = SessionText(WtsUserName);
-        return string.IsNullOrEmpty(sam) ? null : (sam, SessionText(WtsDomainName));
+        return string.IsNullOrEmpty(sam) ? null : (sam, SessionText(WtsDomainName) ?? string.Empty);
     }
 
     /// <summary>The name goes to the directory and back through its SID, so the answer is spelled its way.</summary>
@@ -61,19 +61,21 @@ public sealed class WindowsAccountEnvironment : IAccountEnvironment
             var slash = account.IndexOf('\\');
             return slash < 0 ? (account, string.Empty) : (account[(slash + 1)..], account[..slash]);
         }
-        catch (Exception exception) when (exception is IdentityNotMappedException or SystemException)
+        catch (SystemException)
         {
+            // IdentityNotMappedException among them: the directory doesn't know the name, or
+            // can't be asked.
             return null;
         }
     }
 
-    private static string SessionText(int infoClass)
+    private static string? SessionText(int infoClass)
     {
         if (!WTSQuerySessionInformation(nint.Zero, WtsCurrentSession, infoClass, out var buffer, out _))
         {
-            throw new Win32Exception(Marshal.GetLastWin32Error());
+            return null;
         }
-        try { return Marshal.PtrToStringUni(buffer) ?? string.Empty; }
+        try { return Marshal.PtrToStringUni(buffer); }
         finally { WTSFreeMemory(buffer); }
     }
 }
