@@ -22,8 +22,8 @@ public sealed class FixedAccountEnvironment(string machineName) : IAccountEnviro
         var slash = name.IndexOf('\\');
         var sam = name[(slash + 1)..];
         var domain = slash < 0 ? null : name[..slash];
-        var hits = Directory.Where(a => string.Equals(a.Sam, sam, StringComparison.OrdinalIgnoreCase)
-            && (domain is null || string.Equals(a.Domain, domain, StringComparison.OrdinalIgnoreCase)));
-        return hits.Any() ? hits.First() : null;
+        return Directory.Where(a => string.Equals(a.Sam, sam, StringComparison.OrdinalIgnoreCase)
+                && (domain is null || string.Equals(a.Domain, domain, StringComparison.OrdinalIgnoreCase)))
+            .Cast<(string Sam, string Domain)?>().FirstOrDefault();
     }
 }
