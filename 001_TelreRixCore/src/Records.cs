@@ -71,7 +71,7 @@ public sealed record AutoLogonLocations(
     /// The trailing backslash keeps a sibling key whose name only begins with the root, such as
     /// "...SelfTest2", from counting as inside; ".." is refused as well.
     /// </summary>
-    private static bool Inside(string path) =>
+    internal static bool Inside(string path) =>
         path.StartsWith(SelfTestRoot + @"\", StringComparison.OrdinalIgnoreCase) &&
         !path.Contains("..", StringComparison.Ordinal);
 }

@@ -58,10 +58,8 @@ public sealed class WindowsRegistry : IRegistry
     /// </summary>
     public void DeleteSelfTestTree(string key)
     {
-        var root = AutoLogonLocations.SelfTestRoot;
-        if (key.Contains("..", StringComparison.Ordinal) ||
-            !(string.Equals(key, root, StringComparison.OrdinalIgnoreCase) ||
-              key.StartsWith(root + @"\", StringComparison.OrdinalIgnoreCase)))
+        if (!string.Equals(key, AutoLogonLocations.SelfTestRoot, StringComparison.OrdinalIgnoreCase) &&
+            !AutoLogonLocations.Inside(key))
         {
             throw new ArgumentException("Only the self-test's own keys may be deleted.", nameof(key));
         }
