@@ -214,6 +214,9 @@ public sealed class MainViewModel : INotifyPropertyChanged
         // progress; callers get no error in that case.
         if (!CanAct) return;
         ClearError();
+        // Set before the lookup, so a second turn on or a turn off can't start while it runs; a
+        // failed lookup clears it again.
+        IsBusy = true;
 
         // When answering the Hello question, reuse the account already found; otherwise look up what was typed.
         var account = switchOffHelloOnly && _pendingAccount is not null
@@ -221,13 +224,11 @@ public sealed class MainViewModel : INotifyPropertyChanged
             : await Task.Run(() => _accounts.Find(AccountText));
         if (account.Account is null)
         {
+            IsBusy = false;
             Error = account.Problem ?? "We couldn't find that account on this PC. Check the spelling.";
             return;
         }
 
-        // Set only after the account is found, so a failed lookup returns without ever flipping
-        // the busy flag.
-        IsBusy = true;
         try
         {
             // The secret buffer is disposed when the try block ends, including when TurnOn throws.
