@@ -11,10 +11,11 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        var environment = new WindowsAccountEnvironment();
         var model = new MainViewModel(
             new AutoLogonService(new WindowsRegistry(), new LsaSecretStore(), new WindowsLogonChecker(),
-                AutoLogonLocations.Windows, Environment.MachineName),
-            new AccountResolver(new WindowsLocalAccounts(), new WindowsAccountEnvironment()),
+                AutoLogonLocations.Windows, environment.MachineName),
+            new AccountResolver(new WindowsLocalAccounts(), environment),
             new WindowsRestarter(),
             Elevation.IsElevated());
         MainWindow = new MainWindow(model);
