@@ -5,8 +5,8 @@ namespace TelreRix.Core;
 /// <see cref="ISecretStore"/>. ONLY the service and the Self-Test drive this class, against two
 /// different <see cref="AutoLogonLocations"/>.
 ///
-/// The real app may only ever write the real keys. The Self-Test must never write the real ones
-/// (SPEC.md > "Settings > Self-Test" step 7). Every method below receives its keys from
+/// The real app may only ever write the real keys. The Self-Test must never write the real ones.
+/// Every method below receives its keys from
 /// <see cref="locations"/> and nowhere else.
 ///
 /// The settings that make up an automatic sign-in are written in full, so a half-filled set is
@@ -84,7 +84,7 @@ public sealed class AutoLogonService(
     /// Hello-only is on, also switches that off. Everything else is written only once the
     /// password is proven correct.
     /// </summary>
-    /// <param name="password">The caller owns and disposes the buffer (SPEC.md > Architectural rules).</param>
+    /// <param name="password">The caller owns and disposes the buffer.</param>
     public TurnOnResult TurnOn(AccountInfo account, SecretBuffer password, bool switchOffHelloOnly)
     {
         ArgumentNullException.ThrowIfNull(account);
@@ -156,7 +156,7 @@ public sealed class AutoLogonService(
         // times.
         registry.DeleteValue(locations.WinlogonKey, AutoLogonCount);
 
-        // Written in full on every TurnOn (SPEC.md > Guardrails): a half-filled state survives nothing.
+        // Written in full on every TurnOn: a half-filled state survives nothing.
         registry.SetString(locations.WinlogonKey, DefaultUserName, accepted.UserName);
         registry.SetString(locations.WinlogonKey, DefaultDomainName, accepted.DomainName);
 
@@ -199,7 +199,7 @@ public sealed class AutoLogonService(
         return value == 1;
     }
 
-    /// <summary>Puts password-less admission back on and forgets that we had switched it off. SPEC.md > Guardrails.</summary>
+    /// <summary>Puts password-less sign-in back on and forgets that we had switched it off.</summary>
     public void TurnHelloOnlyBackOn()
     {
         registry.SetDword(locations.PasswordLessKey, AutoLogonLocations.PasswordLessValue, HelloOnlyOnValue);
@@ -208,7 +208,7 @@ public sealed class AutoLogonService(
         registry.DeleteValue(locations.AppStateKey, HelloChangedMarker);
     }
 
-    /// <summary>Forgets, without touching the switch itself, that we had switched it off. SPEC.md > Guardrails.</summary>
+    /// <summary>Forgets, without touching the switch itself, that we had switched it off.</summary>
     public void KeepHelloOnlyOff()
     {
         registry.DeleteValue(locations.AppStateKey, HelloChangedMarker);

@@ -3,7 +3,7 @@ namespace TelreRix.Core;
 /// <summary>
 /// Where Windows keeps its automatic sign-in settings.
 ///
-/// The Self-Test gets its own set of these (SPEC.md > "Settings > Self-Test" step 7), so that it
+/// The Self-Test gets its own set of these, so that it
 /// never reads, changes or deletes the real LegalNoticeText, `DefaultPassword` secret and saved
 /// sign-in name of this PC.
 /// </summary>
@@ -174,6 +174,6 @@ public sealed record TurnOnResult(
 /// </summary>
 /// <param name="OfferHelloOnlyBack">
 /// True only when <b>this tool</b> switched password-less sign-in off earlier and it is still
-/// off. SPEC.md > Guardrails.
+/// off.
 /// </param>
 public sealed record TurnOffResult(bool OfferHelloOnlyBack);
