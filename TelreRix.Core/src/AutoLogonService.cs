@@ -16,14 +16,14 @@ public sealed class AutoLogonService(
     IRegistry registry,
     ISecretStore secrets,
     ILogonChecker logon,
-    AutoLogonLocations @where,
+    AutoLogonLocations locations,
     string machineName)
 {
     /// <summary>
     /// Every key and secret name the methods below touch comes from this field, so the Self-Test
     /// and the real app can never cross over while the constructor is given the right set.
     /// </summary>
-    private readonly AutoLogonLocations locations = @where;
+    private readonly AutoLogonLocations locations = locations;
 
     public const string AutoAdminLogon = "AutoAdminLogon";
     public const string DefaultUserName = "DefaultUserName";
@@ -216,7 +216,6 @@ public sealed class AutoLogonService(
 
     private bool HasText(string key, string name)
     {
-        string value = registry.GetString(key, name);
-        return !string.IsNullOrWhiteSpace(value);
+        return !string.IsNullOrWhiteSpace(registry.GetString(key, name));
     }
 }

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using TelreRix.Core;
 
 namespace TelreRix.Core.Native;
 
