@@ -47,10 +47,7 @@ public static class SelfTest
 
         // Whether the parent key was there before, so the cleanup only removes it when the
         // self-test is what created it.
-        var parent = SelfTestParentKey;
-        // This is read before anything is written, so the cleanup deletes the parent key only when
-        // it was absent beforehand.
-        var keyHadSiblings = registry.KeyExists(parent);
+        var parentExisted = registry.KeyExists(SelfTestParentKey);
         // Leftovers from an earlier interrupted run are removed first, so this run's results only
         // reflect this run.
         if (registry.KeyExists(SelfTestKey))
@@ -75,23 +72,23 @@ public static class SelfTest
             Step(Result, "Registry: write and read back a number value", () =>
             {
                 registry.SetDword(where.PasswordLessKey, "Probe", 2);
-                var value = registry.GetDword(where.PasswordLessKey, "Probe") == 2;
+                var readBack = registry.GetDword(where.PasswordLessKey, "Probe") == 2;
                 var deleted = registry.DeleteValue(where.PasswordLessKey, "Probe");
-                return value & deleted;
+                return readBack & deleted;
             });
 
             // This alphabet has no l, I, O, 0 or 1. The 24 random characters are drawn from the 57
             // that remain.
             const string alphabet = "abcdefghijkmnopqrstuvwxyzABCDEFGHJKLMNPQRSTUVWXYZ23456789";
-            Span<char> generator = stackalloc char[24];
-            for (var i = 0; i < generator.Length; i++)
+            Span<char> probeChars = stackalloc char[24];
+            for (var i = 0; i < probeChars.Length; i++)
             {
-                generator[i] = alphabet[RandomNumberGenerator.GetInt32(alphabet.Length)];
+                probeChars[i] = alphabet[RandomNumberGenerator.GetInt32(alphabet.Length)];
             }
-            using var probe = SecretBuffer.FromChars(generator);
+            using var probe = SecretBuffer.FromChars(probeChars);
             // The stack copy is cleared as soon as it has been copied into the buffer, so only the
             // SecretBuffer holds the text.
-            generator.Clear();
+            probeChars.Clear();
             using var other = SecretBuffer.FromChars("not-the-same-value");
 
             Step(Result, $"LSA secret {where.SecretName}: store an encrypted value",
@@ -111,7 +108,7 @@ public static class SelfTest
             registry.SetString(where.WinlogonKey, "DefaultPassword", "plain-text-left-by-another-tool");
             // This leftover countdown is checked below to be removed by TurnOn.
             registry.SetString(where.WinlogonKey, "AutoLogonCount", "3");
-            registry.SetDword(where.PasswordLessKey, "DevicePasswordLessBuildVersion", 2);
+            registry.SetDword(where.PasswordLessKey, "DevicePasswordLessBuildVersion", AutoLogonService.HelloOnlyOnValue);
 
             // A throwaway account: any name would do for the shape of the writes.
             var account = new AccountInfo(AccountKind.Microsoft, SelfTestUser, Environment.MachineName,
@@ -137,7 +134,7 @@ public static class SelfTest
                 () => !registry.ValueExists(where.WinlogonKey, "DefaultPassword")
                       && !registry.ValueExists(where.WinlogonKey, "AutoLogonCount"));
             Step(Result, "Turn on: Windows Hello only sign-in switched off (0)",
-                () => registry.GetDword(where.PasswordLessKey, "DevicePasswordLessBuildVersion") == 0);
+                () => registry.GetDword(where.PasswordLessKey, "DevicePasswordLessBuildVersion") == AutoLogonService.HelloOnlyOffValue);
             Step(Result, "Status reads as on, with an encrypted password", () =>
             {
                 var status = service.ReadStatus();
@@ -160,7 +157,7 @@ public static class SelfTest
             Step(Result, "Windows Hello only sign-in can be switched back on (2)", () =>
             {
                 service.TurnHelloOnlyBackOn();
-                return registry.GetDword(where.PasswordLessKey, "DevicePasswordLessBuildVersion") == 2
+                return registry.GetDword(where.PasswordLessKey, "DevicePasswordLessBuildVersion") == AutoLogonService.HelloOnlyOnValue
                        && !service.WeSwitchedOffHelloOnly();
             });
 
@@ -196,9 +193,9 @@ public static class SelfTest
             try
             {
                 registry.DeleteSelfTestTree(SelfTestKey);
-                if (!keyHadSiblings)
+                if (!parentExisted)
                 {
-                    registry.DeleteKeyIfEmpty(parent);
+                    registry.DeleteKeyIfEmpty(SelfTestParentKey);
                 }
             }
             catch { }
