@@ -219,13 +219,13 @@ public sealed class MainViewModel : INotifyPropertyChanged
         IsBusy = true;
 
         // When answering the Hello question, reuse the account already found; otherwise look up what was typed.
-        var account = switchOffHelloOnly && _pendingAccount is not null
+        var lookup = switchOffHelloOnly && _pendingAccount is not null
             ? AccountLookup.Found(_pendingAccount)
             : await Task.Run(() => _accounts.Find(AccountText));
-        if (account.Account is null)
+        if (lookup.Account is null)
         {
             IsBusy = false;
-            Error = account.Problem ?? "We couldn't find that account on this PC. Check the spelling.";
+            Error = lookup.Problem ?? "We couldn't find that account on this PC. Check the spelling.";
             return;
         }
 
@@ -233,26 +233,26 @@ public sealed class MainViewModel : INotifyPropertyChanged
         {
             // The secret buffer is disposed when the try block ends, including when TurnOn throws.
             using var secret = SecretBuffer.FromSecureString(password);
-            var result = await Task.Run(() => _service.TurnOn(account.Account, secret, switchOffHelloOnly));
+            var result = await Task.Run(() => _service.TurnOn(lookup.Account, secret, switchOffHelloOnly));
 
             switch (result.Outcome)
             {
                 case TurnOnOutcome.Done:
                     _pendingAccount = null;
-                    DoneText = $"Done. Windows will sign in to {account.Account.DisplayName} by itself the next time this PC starts.";
+                    DoneText = $"Done. Windows will sign in to {lookup.Account.DisplayName} by itself the next time this PC starts.";
                     Panel = Panel.Done;
                     break;
                 case TurnOnOutcome.NeedsHelloOff:
                     // Kept so a second TurnOnAsync with switchOffHelloOnly can reuse this exact
                     // account; cleared on success or when the question is cancelled.
-                    _pendingAccount = account.Account;
+                    _pendingAccount = lookup.Account;
                     Panel = Panel.HelloQuestion;
                     break;
                 default:
-                    Error = result.Message(account.Account);
+                    Error = result.Message(lookup.Account);
                     // Result.Check is read only on this failure path; the extra hint applies just
                     // to Microsoft accounts with a wrong password.
-                    if (result.Check.Outcome == LogonOutcome.WrongPassword && account.Account.Kind == AccountKind.Microsoft)
+                    if (result.Check.Outcome == LogonOutcome.WrongPassword && lookup.Account.Kind == AccountKind.Microsoft)
                         ErrorHint = "For a Microsoft account, that's the password you use at account.microsoft.com.";
                     // Focus moves to the password box only when retyping the password might help.
                     if (result.Outcome is TurnOnOutcome.PasswordRejected or TurnOnOutcome.EmptyPassword)
