@@ -214,23 +214,21 @@ public sealed class MainViewModel : INotifyPropertyChanged
         // progress; callers get no error in that case.
         if (!CanAct) return;
         ClearError();
-        // Set before the lookup, so a second turn on or a turn off can't start while it runs; a
-        // failed lookup clears it again.
+        // Set before the lookup, so a second turn on or a turn off can't start while it runs; the
+        // finally below clears it on every path, a failed or throwing lookup included.
         IsBusy = true;
-
-        // When answering the Hello question, reuse the account already found; otherwise look up what was typed.
-        var lookup = switchOffHelloOnly && _pendingAccount is not null
-            ? AccountLookup.Found(_pendingAccount)
-            : await Task.Run(() => _accounts.Find(AccountText));
-        if (lookup.Account is null)
-        {
-            IsBusy = false;
-            Error = lookup.Problem ?? "We couldn't find that account on this PC. Check the spelling.";
-            return;
-        }
-
         try
         {
+            // When answering the Hello question, reuse the account already found; otherwise look up what was typed.
+            var lookup = switchOffHelloOnly && _pendingAccount is not null
+                ? AccountLookup.Found(_pendingAccount)
+                : await Task.Run(() => _accounts.Find(AccountText));
+            if (lookup.Account is null)
+            {
+                Error = lookup.Problem ?? "We couldn't find that account on this PC. Check the spelling.";
+                return;
+            }
+
             // The secret buffer is disposed when the try block ends, including when TurnOn throws.
             using var secret = SecretBuffer.FromSecureString(password);
             var result = await Task.Run(() => _service.TurnOn(lookup.Account, secret, switchOffHelloOnly));
